@@ -1,4 +1,5 @@
 using Android.Webkit;
+using WebView = Android.Webkit.WebView;
 using System;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.ApplicationModel;

@@ -1,0 +1,13 @@
+namespace EvlaZa;
+
+public class App : Application
+{
+	private readonly IServiceProvider _services;
+
+	public App(IServiceProvider services)
+	{
+		_services = services;
+	}
+
+	protected override Window CreateWindow(IActivationState? activationState) => new(new AppShell(_services));
+}
