@@ -416,6 +416,7 @@ public class SessionRefreshHandler : Java.Lang.Object
     /// the main thread.
     /// </summary>
     [global::Android.Webkit.JavascriptInterface]
+    [Java.Interop.Export("postMessage")]
     public void PostMessage(string message)
     {
         try
