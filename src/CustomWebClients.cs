@@ -246,7 +246,7 @@ public class CustomWebViewClient : WebViewClient
                         try
                         {
                             var baseUri = new Uri(_lastUrlBeforeOffline);
-                            var pingUrl = $"{baseUri.Scheme}://{baseUri.Host}/api/ping.php";
+                            var pingUrl = $"{baseUri.Scheme}://{baseUri.Authority}/api/ping.php";
 
                             using (var client = new System.Net.Http.HttpClient())
                             {
