@@ -151,11 +151,11 @@ public class WebView : Java.Lang.Object
 				if (response.Headers.TryGetValues("Set-Cookie", out var cookies))
 					foreach (var cookie in cookies)
 						CookieManager.Instance.SetCookie(url, cookie);
-				var disposition = response.Content.Headers.ContentDisposition;
-				if (disposition?.DispositionType == "attachment")
+				var headers = response.Content.Headers;
+				if (headers.ContentDisposition?.DispositionType == "attachment")
 				{
-					done = () => _downloadListener?.OnDownloadStart(url, "WebView", disposition.ToString(),
-						response.Content.Headers.ContentType?.MediaType, response.Content.Headers.ContentLength ?? -1);
+					var (disposition, type, length) = (headers.ContentDisposition.ToString(), headers.ContentType?.MediaType, headers.ContentLength ?? -1);
+					done = () => _downloadListener?.OnDownloadStart(url, "WebView", disposition, type, length);
 				}
 				else
 				{
