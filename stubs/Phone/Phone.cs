@@ -53,7 +53,7 @@ public class Phone
 		{
 			var line = element switch
 			{
-				Label label when !string.IsNullOrEmpty(label.Text) && label.Parent is not Button => label.Text,
+				Label label => label.Text,
 				Entry entry => $"[{entry.StyleId}] {entry.Placeholder}: {(entry.IsPassword ? new string('•', entry.Text?.Length ?? 0) : entry.Text)}",
 				Button button => $"({button.Text}){(button.IsEnabled ? "" : " disabled")}",
 				CollectionView list => string.Join("\n", Rows(list).Select((item, i) => $"{i + 1}. {RowText(list, item)}{(Equals(item, list.SelectedItem) ? "  ✓" : "")}")),
