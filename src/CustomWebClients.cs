@@ -582,7 +582,7 @@ public class CustomDownloadListener : Java.Lang.Object, IDownloadListener
             using var httpClient = new System.Net.Http.HttpClient();
             
             // WebView cookies'lerini al
-            string cookies = await GetWebViewCookies();
+            string cookies = await GetWebViewCookies(url);
             cancellationToken.ThrowIfCancellationRequested();
             if (!string.IsNullOrEmpty(cookies))
             {
@@ -701,18 +701,18 @@ public class CustomDownloadListener : Java.Lang.Object, IDownloadListener
     }
 
     /// <summary>
-    /// Cookies are read only for the fixed portal address and only while the WebView has a native
+    /// Cookies are read only for the download's own address and only while the WebView has a native
     /// view; any failure gives an empty string.
     /// </summary>
-    private async Task<string> GetWebViewCookies()
+    private async Task<string> GetWebViewCookies(string url)
     {
         try
         {
             // WebView'den cookies al
             if (_mainPage.MainWebView?.Handler?.PlatformView is WebView webView)
             {
-                // Ana domain için cookies al
-                var cookies = global::Android.Webkit.CookieManager.Instance.GetCookie("https://portal.example");
+                // İndirme adresinin kendi cookies'lerini al
+                var cookies = global::Android.Webkit.CookieManager.Instance.GetCookie(url);
                 return cookies ?? "";
             }
             return "";

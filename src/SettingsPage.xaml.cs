@@ -96,8 +96,8 @@ public partial class SettingsPage : ContentPage
     private HttpClient CreateHttpClient()
     {
         var handler = new HttpClientHandler();
-        // Each call gets its own client with a 5 second timeout; a timeout throws and is reported
-        // by each caller as a failed check.
+        // Each call gets its own client with a 5 second timeout; a timeout throws and reaches each
+        // caller's error message.
         return new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(5) };
     }
 
@@ -165,7 +165,7 @@ public partial class SettingsPage : ContentPage
             ShowStatus("✅ Kullanıcı doğrulandı! Çalışanlar yükleniyor...", "#28a745");
             
             _employees = await LoadEmployeesAsync(userId);
-            // An empty list also covers request or parse failures inside LoadEmployeesAsync, so
+            // An empty list also covers HTTP errors and parse failures inside LoadEmployeesAsync, so
             // the warning shows for those too.
             if (_employees.Count == 0)
             {
@@ -226,12 +226,12 @@ public partial class SettingsPage : ContentPage
                     PropertyNameCaseInsensitive = true 
                 });
                 
-                // 0 is the single failure value for bad credentials, HTTP errors, malformed JSON
-                // and exceptions alike, so callers cannot tell them apart.
+                // 0 is the single failure value for bad credentials, HTTP errors and malformed JSON
+                // alike; an unreachable server or a timeout reaches the caller as an exception.
                 return userResponse?.UserId ?? 0;
             }
         }
-        catch { }
+        catch (Exception ex) when (ex is not HttpRequestException and not TaskCanceledException) { }
         
         return 0;
     }
@@ -258,7 +258,7 @@ public partial class SettingsPage : ContentPage
                 return employeeResponse?.Employees ?? new List<Employee>();
             }
         }
-        catch { }
+        catch (Exception ex) when (ex is not HttpRequestException and not TaskCanceledException) { }
         
         return new List<Employee>();
     }
@@ -421,7 +421,7 @@ public partial class SettingsPage : ContentPage
                 return loginResponse?.Success == true;
             }
         }
-        catch { }
+        catch (Exception ex) when (ex is not HttpRequestException and not TaskCanceledException) { }
         
         return false;
     }

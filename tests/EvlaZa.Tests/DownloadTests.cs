@@ -1,3 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
 namespace EvlaZa.Tests;
 
 public class DownloadTests : AppTest
@@ -62,5 +66,27 @@ public class DownloadTests : AppTest
 		Shows("İndirme Hatası");
 		Shows("Bağlı: depo", 5);
 		Assert.False(Directory.Exists(Downloads));
+	}
+
+	[Fact]
+	public void PortalCookiesAreNotSentToAnotherHost()
+	{
+		var listener = new CustomDownloadListener(StartOnPortal());
+		Android.Webkit.CookieManager.Instance.SetCookie("https://portal.example", "PHPSESSID=oturum");
+		var other = new TcpListener(IPAddress.Loopback, 0);
+		other.Start();
+		var request = Task.Run(() =>
+		{
+			using var client = other.AcceptTcpClient();
+			var buffer = new byte[4096];
+			var text = Encoding.ASCII.GetString(buffer, 0, client.GetStream().Read(buffer));
+			client.GetStream().Write("HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n\r\n"u8);
+			return text;
+		});
+		listener.OnDownloadStart($"http://localhost:{((IPEndPoint)other.LocalEndpoint).Port}/fis.pdf", null, "attachment", "application/pdf", -1);
+		Assert.True(request.Wait(5000));
+		Assert.StartsWith("GET /fis.pdf", request.Result);
+		Assert.DoesNotContain("oturum", request.Result);
+		other.Stop();
 	}
 }
