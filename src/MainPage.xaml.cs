@@ -95,7 +95,7 @@ public partial class MainPage : ContentPage
         RefreshSessionResponse? result;
         try
         {
-            var settings = _settingsService.LoadSettings();
+            var settings = _settings;
             var cookies = new CookieContainer();
             using var client = new HttpClient(new HttpClientHandler { CookieContainer = cookies }) { Timeout = TimeSpan.FromSeconds(10) };
             var json = JsonSerializer.Serialize(new { username = settings.Username, password = settings.Password, employee_id = settings.EmployeeId });
