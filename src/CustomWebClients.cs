@@ -320,16 +320,10 @@ public class CustomWebViewClient : WebViewClient
                 // last_url'i JavaScript constant olarak ekle
                 if (!string.IsNullOrEmpty(lastUrl))
                 {
-                    html = html.Replace("// LAST_URL_PLACEHOLDER - Bu satır C# tarafından değiştirilecek", 
-                                       "// LAST_URL_PLACEHOLDER - Bu satır C# tarafından değiştirilecek");
                     // The URL is JSON-encoded, so quotes and backslashes in it become a valid
                     // JavaScript string literal.
                     html = html.Replace("const lastUrl = null;", 
                                        $"const lastUrl = {System.Text.Json.JsonSerializer.Serialize(lastUrl)};");
-                }
-                else
-                {
-                    html = html.Replace("const lastUrl = null;", "const lastUrl = null;");
                 }
                 
                 return html;
@@ -806,7 +800,7 @@ public class CustomDownloadListener : Java.Lang.Object, IDownloadListener
                     chooser.AddFlags(Android.Content.ActivityFlags.NewTask);
                     Android.App.Application.Context.StartActivity(chooser);
                 }
-                catch (System.Exception ex)
+                catch (System.Exception)
                 {
                     // Fallback: Eski yöntem
                     var uri = Android.Net.Uri.FromFile(file);
@@ -824,7 +818,7 @@ public class CustomDownloadListener : Java.Lang.Object, IDownloadListener
                 await _mainPage.DisplayAlert("Hata", "Dosya bulunamadı.", "Tamam");
             }
         }
-        catch (System.Exception ex)
+        catch (System.Exception)
         {
             await _mainPage.DisplayAlert("Hata", "Dosya açılamadı.", "Tamam");
         }
